@@ -54,9 +54,10 @@ namespace NationalInstruments.Skyline.RepositoryServer
         {
             var request = message.To<RepositoryUploadPackageRequest>();
             var response = new RepositoryUploadPackageResponse();
-            string uploadId = string.IsNullOrEmpty(request.UploadId) ? Guid.NewGuid().ToString() : request.UploadId;
-            if (string.IsNullOrEmpty(request.UploadId))
+            string uploadId = request.UploadId;
+            if (string.IsNullOrEmpty(uploadId))
             {
+                uploadId = Guid.NewGuid().ToString();
                 _uploads[uploadId] = new MemoryStream();
             }
             else if (!_uploads.ContainsKey(uploadId))
