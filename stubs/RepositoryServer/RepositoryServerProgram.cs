@@ -1,7 +1,9 @@
 // Stand-in for the outside repository server: the service manager and the Repository service in one
 // console program on the message bus, serving a data folder. Each folder under <data>/feeds is a
 // feed; uploaded packages are kept in <data>/pool/<package id>/. Jobs run one at a time from a
-// queue, each after its reply is sent, and each ends with its job-complete broadcast.
+// queue, each after its reply is sent, and each ends with its job-complete broadcast. Started with
+// --jobs-before-replies, the server runs each job at once and sends its reply half a second after
+// the job-complete broadcast.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -26,10 +28,12 @@ namespace NationalInstruments.Skyline.RepositoryServer
         private static Dictionary<string, string> _feedFolders;
         private static string _poolFolder;
         private static MessageService _service;
+        private static bool _jobsBeforeReplies;
 
         public static void Main(string[] args)
         {
             _feedFolders = Directory.GetDirectories(Path.Combine(args[0], "feeds")).ToDictionary(folder => Guid.NewGuid().ToString());
+            _jobsBeforeReplies = args.Contains("--jobs-before-replies");
             _poolFolder = Directory.CreateDirectory(Path.Combine(args[0], "pool")).FullName;
             _service = new MessageService(new MessageServiceBuilder("RepositoryServer") { ConnectionManager = new AmqpConnectionManager() });
 
@@ -78,8 +82,7 @@ namespace NationalInstruments.Skyline.RepositoryServer
 
             _uploads.Remove(uploadId);
             response.JobId = Guid.NewGuid().ToString();
-            _service.PublishMessage(response, message);
-            _jobs.Add(() => PoolPackage(response.JobId, request.FileName, upload.ToArray()));
+            ReplyAndRunJob(response, message, () => PoolPackage(response.JobId, request.FileName, upload.ToArray()));
         }
 
         private static void PoolPackage(string jobId, string fileName, byte[] package)
@@ -117,8 +120,7 @@ namespace NationalInstruments.Skyline.RepositoryServer
             }
 
             response.JobId = Guid.NewGuid().ToString();
-            _service.PublishMessage(response, message);
-            _jobs.Add(() =>
+            ReplyAndRunJob(response, message, () =>
             {
                 foreach (string packageId in request.PackageIds)
                 {
@@ -128,6 +130,20 @@ namespace NationalInstruments.Skyline.RepositoryServer
 
                 _service.PublishMessage(new RepositoryFeedJobCompleteBroadcast { Job = new Job { Id = response.JobId, Status = JobStatus.Success } });
             });
+        }
+
+        private static void ReplyAndRunJob(RepositoryResponse response, GenericMessage request, Action job)
+        {
+            if (_jobsBeforeReplies)
+            {
+                job();
+                Thread.Sleep(JobIntervalMsecs);
+                _service.PublishMessage(response, request);
+                return;
+            }
+
+            _service.PublishMessage(response, request);
+            _jobs.Add(job);
         }
     }
 }
