@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -32,10 +33,14 @@ namespace NationalInstruments.Skyline.RepositoryTool
         private static string _jobId;
         private static string _uploadedPackageId;
         /// <summary>
-        /// Written by broadcast handlers on thread-pool threads and read by WaitForJobToComplete
-        /// once the signal fires.
+        /// Written by broadcast handlers on thread-pool threads, and by WaitForJobToComplete when it
+        /// finds its job in _completedJobs.
         /// </summary>
         private static Job _completedJob;
+        /// <summary>
+        /// Every completed job by id, so a broadcast that comes before its job id is known is kept.
+        /// </summary>
+        private static readonly ConcurrentDictionary<string, Job> _completedJobs = new ConcurrentDictionary<string, Job>();
 
         public static void Main(string[] args)
         {
@@ -65,6 +70,7 @@ namespace NationalInstruments.Skyline.RepositoryTool
             int exitCode = GetMessageService(out service);
             if (exitCode != 0)
             {
+                service?.Dispose();
                 return exitCode;
             }
 
@@ -320,17 +326,17 @@ namespace NationalInstruments.Skyline.RepositoryTool
         /// <returns>The exit code of the operation: 0 if everything is successful, non-zero if there was a problem.</returns>
         private static int WaitForJobToComplete(string jobId)
         {
-            // The broadcast handlers compare each job against this id, so it must be set before
-            // waiting. A broadcast that arrives before this assignment is ignored, and the wait
-            // then has no timeout.
+            // The broadcast handlers set the signal for a job with this id. A broadcast that
+            // arrived before this assignment is found in _completedJobs instead.
             _jobId = jobId;
             var signalled = false;
             while (!signalled)
             {
                 Console.Write(".");
-                // There is no overall timeout. The loop prints a progress dot every 500 ms until a
-                // matching broadcast sets the signal.
-                signalled = _jobCompleteSignal.WaitOne(JobSleepTimeMsecs);
+                // There is no overall timeout. The loop prints a progress dot every 500 ms until the
+                // job's broadcast has come.
+                _jobCompleteSignal.WaitOne(JobSleepTimeMsecs);
+                signalled = _completedJobs.TryGetValue(jobId, out _completedJob);
             }
 
             Console.WriteLine();
@@ -344,7 +350,6 @@ namespace NationalInstruments.Skyline.RepositoryTool
                 return 0;
             }
 
-            // A job that did not succeed and has no error attached still returns 0.
             if (_completedJob.Error != null)
             {
                 Console.Error.WriteLine("Error: " + _completedJob.Error.Message + ".");
@@ -359,7 +364,8 @@ namespace NationalInstruments.Skyline.RepositoryTool
                 return 1;
             }
 
-            return 0;
+            Console.Error.WriteLine("Error: The job did not succeed.");
+            return 1;
         }
 
         /// <summary>
@@ -411,6 +417,7 @@ namespace NationalInstruments.Skyline.RepositoryTool
         private static void HandleFeedJobCompleteBroadcast(GenericMessage generic)
         {
             var jobComplete = generic.ToRepositoryFeedJobCompleteBroadcast();
+            _completedJobs[jobComplete.Job.Id] = jobComplete.Job;
             if (jobComplete.Job.Id == _jobId)
             {
                 _completedJob = jobComplete.Job;
@@ -425,6 +432,7 @@ namespace NationalInstruments.Skyline.RepositoryTool
         private static void HandlePackageJobCompleteBroadcast(GenericMessage generic)
         {
             var jobComplete = generic.ToRepositoryPackageJobCompleteBroadcast();
+            _completedJobs[jobComplete.Job.Id] = jobComplete.Job;
             if (jobComplete.Job.Id == _jobId)
             {
                 _completedJob = jobComplete.Job;

@@ -73,10 +73,12 @@ namespace NationalInstruments.Skyline.RepositoryTool.Tests
             Assert.Equal(NoBusError, result.Error.Trim());
         }
 
-        [Fact]
-        public void AddsOnePackageToFeedNamedInAnotherCase()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void AddsOnePackageToFeedNamedInAnotherCase(bool jobsBeforeReplies)
         {
-            StartServer();
+            StartServer(jobsBeforeReplies);
             string package = WritePackage("a.nipkg");
 
             var result = RunTool(null, "add-packages", package, "FEEDONE");
@@ -165,10 +167,10 @@ namespace NationalInstruments.Skyline.RepositoryTool.Tests
             return (tool.ExitCode, output.Result, error.Result);
         }
 
-        private void StartServer()
+        private void StartServer(bool jobsBeforeReplies = false)
         {
             Directory.CreateDirectory(FeedFolder);
-            _server = Start("RepositoryServer.dll", null, Path.Combine(_folder, "data"));
+            _server = Start("RepositoryServer.dll", null, Path.Combine(_folder, "data"), jobsBeforeReplies ? "--jobs-before-replies" : "");
             Assert.StartsWith("Serving", _server.StandardOutput.ReadLine());
         }
 
