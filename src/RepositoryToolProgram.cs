@@ -496,9 +496,7 @@ namespace NationalInstruments.Skyline.RepositoryTool
 
             // Even if this check fails, the caller still gets the service object back, though it
             // only uses it on success.
-            exitCode = VerifyRepositoryServiceOnline(service);
-
-            return exitCode;
+            return VerifyRepositoryServiceOnline(service);
         }
 
         /// <summary>
